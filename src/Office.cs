@@ -152,6 +152,8 @@ public static partial class Office {
         }
     }
 
+    internal static Session OpenSource(Engine engine, string path) => Session.Open(engine, ReadSource(path), Path.GetFileName(path));
+
     public static Workbook OpenWorkbook(string path) => Workbook.Open(path);
 
     public static Presentation OpenPresentation(string path) => Presentation.Open(path);
