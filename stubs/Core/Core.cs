@@ -215,8 +215,9 @@ public sealed class Sheet(XLWorkbook book) : Core, IDisposable {
     public void Dispose() => book.Dispose();
 }
 
-public sealed class Doc(byte[] bytes) : Core, IDisposable {
-    private readonly WordprocessingDocument _document = WordprocessingDocument.Open(new MemoryStream(bytes), false);
+public sealed class Doc(byte[] bytes) : Core {
+    private readonly Body _body = WordprocessingDocument.Open(new MemoryStream(bytes), false).MainDocumentPart?.Document?.Body
+        ?? throw new InvalidDataException("it has no document body");
 
     public static Doc Create() => new(Build(
         stream => WordprocessingDocument.Create(stream, WordprocessingDocumentType.Document),
@@ -225,7 +226,7 @@ public sealed class Doc(byte[] bytes) : Core, IDisposable {
     public override string Handshake() => new JsonObject { ["engine"] = "a4" }.ToJsonString();
 
     public override JsonObject Run(JsonNode request) => (string?)request["cmd"] == "model"
-        ? new JsonObject { ["result"] = new JsonObject { ["body"] = new JsonObject { ["blocks"] = Blocks(_document.MainDocumentPart!.Document!.Body!) } } }
+        ? new JsonObject { ["result"] = new JsonObject { ["body"] = new JsonObject { ["blocks"] = Blocks(_body) } } }
         : throw new InvalidOperationException("unknown request");
 
     /// <summary>A paragraph gives its text; a table gives rows of cells, each with its own blocks.</summary>
@@ -240,8 +241,6 @@ public sealed class Doc(byte[] bytes) : Core, IDisposable {
     }).Where(block => block != null).ToArray<JsonNode?>());
 
     public override byte[] Save() => bytes;
-
-    public void Dispose() => _document.Dispose();
 }
 
 public sealed class Deck : Core, IDisposable {
@@ -250,7 +249,7 @@ public sealed class Deck : Core, IDisposable {
 
     public Deck(byte[] bytes) => _document = Load(bytes);
 
-    private PresentationPart Part => _document.PresentationPart ?? throw new InvalidOperationException("file has no presentation");
+    private PresentationPart Part => _document.PresentationPart!;
 
     public static Deck Create() => new(Build(
         stream => PresentationDocument.Create(stream, PresentationDocumentType.Presentation),
@@ -260,7 +259,8 @@ public sealed class Deck : Core, IDisposable {
     private PresentationDocument Load(byte[] bytes) {
         _stream = new MemoryStream();
         _stream.Write(bytes);
-        return PresentationDocument.Open(_stream, true);
+        var document = PresentationDocument.Open(_stream, true);
+        return document.PresentationPart?.Presentation != null ? document : throw new InvalidDataException("it has no presentation");
     }
 
     public override string Handshake() => new JsonObject { ["engine"] = "p2" }.ToJsonString();
