@@ -18,7 +18,7 @@ namespace A4Office.Stubs;
 [StructLayout(LayoutKind.Sequential)] public struct Buffer { public nint Data; public nuint Len; }
 
 public static class Exports {
-    [UnmanagedCallersOnly(EntryPoint = "f1_session_new")] public static nint F1New() => Core.New(() => Sheet.Create());
+    [UnmanagedCallersOnly(EntryPoint = "f1_session_new")] public static nint F1New() => Core.New(Sheet.Create);
     [UnmanagedCallersOnly(EntryPoint = "f1_session_open")] public static nint F1Open(nint data, nuint len, nint name, nuint nameLen) => Core.Open(data, len, name, nameLen, bytes => new Sheet(new XLWorkbook(new MemoryStream(bytes))));
     [UnmanagedCallersOnly(EntryPoint = "f1_session_handshake")] public static Buffer F1Handshake(nint session) => Core.Handshake(session);
     [UnmanagedCallersOnly(EntryPoint = "f1_session_execute_json")] public static Buffer F1Execute(nint session, nint request, nuint len) => Core.Execute(session, request, len);
@@ -27,7 +27,7 @@ public static class Exports {
     [UnmanagedCallersOnly(EntryPoint = "f1_buffer_free")] public static void F1BufferFree(Buffer buffer) => Marshal.FreeHGlobal(buffer.Data);
     [UnmanagedCallersOnly(EntryPoint = "f1_session_free")] public static void F1Free(nint session) => Core.Free(session);
 
-    [UnmanagedCallersOnly(EntryPoint = "a4_session_new")] public static nint A4New() => Core.New(() => Doc.Create());
+    [UnmanagedCallersOnly(EntryPoint = "a4_session_new")] public static nint A4New() => Core.New(Doc.Create);
     [UnmanagedCallersOnly(EntryPoint = "a4_session_open")] public static nint A4Open(nint data, nuint len, nint name, nuint nameLen) => Core.Open(data, len, name, nameLen, bytes => new Doc(bytes));
     [UnmanagedCallersOnly(EntryPoint = "a4_session_handshake")] public static Buffer A4Handshake(nint session) => Core.Handshake(session);
     [UnmanagedCallersOnly(EntryPoint = "a4_session_execute_json")] public static Buffer A4Execute(nint session, nint request, nuint len) => Core.Execute(session, request, len);
@@ -36,7 +36,7 @@ public static class Exports {
     [UnmanagedCallersOnly(EntryPoint = "a4_buffer_free")] public static void A4BufferFree(Buffer buffer) => Marshal.FreeHGlobal(buffer.Data);
     [UnmanagedCallersOnly(EntryPoint = "a4_session_free")] public static void A4Free(nint session) => Core.Free(session);
 
-    [UnmanagedCallersOnly(EntryPoint = "p2_session_new")] public static nint P2New() => Core.New(() => Deck.Create());
+    [UnmanagedCallersOnly(EntryPoint = "p2_session_new")] public static nint P2New() => Core.New(Deck.Create);
     [UnmanagedCallersOnly(EntryPoint = "p2_session_open")] public static nint P2Open(nint data, nuint len, nint name, nuint nameLen) => Core.Open(data, len, name, nameLen, bytes => new Deck(bytes));
     [UnmanagedCallersOnly(EntryPoint = "p2_session_handshake")] public static Buffer P2Handshake(nint session) => Core.Handshake(session);
     [UnmanagedCallersOnly(EntryPoint = "p2_session_execute_json")] public static Buffer P2Execute(nint session, nint request, nuint len) => Core.Execute(session, request, len);
@@ -152,7 +152,6 @@ public sealed class Sheet(XLWorkbook book) : Core, IDisposable {
     private static JsonObject Entry(IXLWorksheet sheet) => new() { ["name"] = sheet.Name, ["path"] = Key(sheet) };
 
     public override string Handshake() => new JsonObject {
-        ["engine"] = "f1",
         ["subsetId"] = _subsetId,
         ["workbookSheets"] = new JsonArray(book.Worksheets.Select(s => (JsonNode?)Entry(s)).ToArray()),
         ["activeSheet"] = Entry(book.Worksheets.FirstOrDefault(s => s.TabActive) ?? book.Worksheet(1)),
