@@ -15,14 +15,14 @@ public sealed class Workbook : IDisposable
     public string Source { get; } private readonly Dictionary<string, string> _sheets = new(StringComparer.Ordinal);
     private Workbook(Session session, string source)
     {
-        Session = session; Source = source; var h = JsonNode.Parse(session.Handshake()) ?? throw new OfficeException("workbook handshake is empty");
+        Session = session; Source = source; try { var h = JsonNode.Parse(session.Handshake()) ?? throw new OfficeException("workbook handshake is empty");
         SubsetId = h["subsetId"]?.GetValue<string>() ?? throw new OfficeException("workbook handshake has no subsetId");
         // Entries missing either name or path are skipped; a repeated name keeps the last path
         // seen.
         if (h["workbookSheets"] is JsonArray arr) foreach (var it in arr) if (it?["name"] != null && it["path"] != null) _sheets[it["name"]!.ToString()] = it["path"]!.ToString();
         // Fallback for a handshake without a usable workbookSheets list: the single activeSheet
         // entry is used, and a missing name or path here throws instead of being skipped.
-        if (_sheets.Count == 0) { var a = h["activeSheet"]; if (a != null) _sheets[a["name"]!.ToString()] = a["path"]!.ToString(); }
+        if (_sheets.Count == 0) { var a = h["activeSheet"]; if (a != null) _sheets[a["name"]!.ToString()] = a["path"]!.ToString(); } } catch { session.Dispose(); throw; }
     }
     internal Session Session { get; }
     internal string SubsetId { get; }
@@ -47,7 +47,7 @@ public sealed class Presentation : IDisposable
     /// <summary>
     /// Only a handshake naming engine "p2" is accepted; an empty handshake fails here too.
     /// </summary>
-    private Presentation(Session session, string source) { _session = session; Source = source; var h = JsonNode.Parse(session.Handshake())!; if (h["engine"]?.ToString() != SlideEngine) throw new OfficeException("presentation handshake is incompatible"); }
+    private Presentation(Session session, string source) { _session = session; Source = source; try { var h = JsonNode.Parse(session.Handshake())!; if (h["engine"]?.ToString() != SlideEngine) throw new OfficeException("presentation handshake is incompatible"); } catch { session.Dispose(); throw; } }
     public static Presentation Open(string path) => new(Office.OpenSource(Engine.Presentation, path), path);
     /// <summary>
     /// Request ids start at 1 and rise by one per call on this instance; "params" is left out
