@@ -116,13 +116,12 @@ internal sealed class Api {
             Marshal.Copy(buffer.Data, data, 0, data.Length);
             return data;
         } finally {
-            BufferFree.Invoke(buffer);
+            BufferFree(buffer);
         }
     }
 
     internal string Error() {
-        var buffer = LastError.Invoke();
-        return Encoding.UTF8.GetString(Take(buffer));
+        return Encoding.UTF8.GetString(Take(LastError()));
     }
 
     /// <summary>
